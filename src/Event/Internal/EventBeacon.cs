@@ -1,0 +1,23 @@
+using System;
+using UnityEngine;
+using DRAVETIA.Helper;
+using DRAVETIA.Core;
+
+namespace DRAVETIA.Event.Internal {
+	internal class EventBeacon : EventEntity<EventBeacon> {	
+		/// <summary>
+		/// Reads both maps at construction; each is null if nothing has been added yet.
+		/// </summary>
+		internal EventBeacon ():base("beacon") {	
+			AddParam ("device_identifiers", CytaTo.Instance.DeviceManager.DeviceEntity.GetParam("device_identifiers"));
+			AddParam ("user_credentials", CytaTo.Instance.UserManager.UserEntity.GetParam("user_credentials"));
+		}
+
+		protected override int Version {
+			get {
+				return 1;
+			}
+		}
+	}
+			
+}
