@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text;
 using DRAVETIA.Core;
 using DRAVETIA.Core.Extensions;
-using DRAVETIA.Core.Logging;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -241,7 +240,7 @@ namespace DRAVETIA.API
                 }
                 if (!Method.HasValue)
                 {
-                    throw new ArgumentException("Invalid Host in APIRequestBuilder. Expected non empty string");
+                    throw new ArgumentException("Invalid Method in APIRequestBuilder. Expected an APIMethod");
                 }
 
                 if (Timeout <= 0)
@@ -343,6 +342,14 @@ namespace DRAVETIA.Core.Extensions
                 return result;
             }
             return default(T);
+        }
+
+        /// <summary>
+        /// The enum member of exactly that name, else default(T); it never throws.
+        /// </summary>
+        public static T GetEnumFromString<T>(this string str) where T : struct, Enum
+        {
+            return str != null && Enum.IsDefined(typeof(T), str) ? (T)Enum.Parse(typeof(T), str) : default(T);
         }
     }
 }

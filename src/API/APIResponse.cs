@@ -1,5 +1,4 @@
 using DRAVETIA.Core;
-using DRAVETIA.Core.Logging;
 using DRAVETIA.Core.Generic;
 using UnityEngine.Networking;
 

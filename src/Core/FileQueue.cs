@@ -1,4 +1,3 @@
-using DRAVETIA.Core.Logging;
 using DRAVETIA.LocalPrefs;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Net.Configuration;
 using DRAVETIA.API;
 using DRAVETIA.API.Authorizer;
 using DRAVETIA.Core;

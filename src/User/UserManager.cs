@@ -77,7 +77,7 @@ namespace DRAVETIA.User {
 					}
 				} else {				
 					if (onError != null) {
-						onError(apiResponse.Data);
+						onError(apiResponse.Error);
 					}
 				}
 			});
