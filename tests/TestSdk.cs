@@ -41,6 +41,7 @@ namespace Dravetia.Tests
                 s.BackgroundEventUpload = true;
                 s.BackgroundEventUploadStartDelaySeconds = 0;
                 s.BackgroundEventUploadRepeatRateSeconds = 1;
+                s.EventBufferMaxBatchSizeBytes = 1048576;
                 s.HttpRequestMaxRetries = 1;
                 s.HttpRequestRetryDelaySeconds = 0.1f;
                 s.HttpRequestRetryEscalationMaxTimeSeconds = 1;

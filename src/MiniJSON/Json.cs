@@ -92,7 +92,8 @@ namespace DRAVETIA.MiniJSON
 
         private static void Write(Utf8JsonWriter writer, object value)
         {
-            switch (Convert.GetTypeCode(value))
+            // An enum's type code is its underlying number's; it is written by name like any other value.
+            switch (value is Enum ? TypeCode.Object : Convert.GetTypeCode(value))
             {
                 case TypeCode.Empty:
                 case TypeCode.DBNull:
