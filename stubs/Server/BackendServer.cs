@@ -285,21 +285,13 @@ namespace Server
             };
         }
 
-        /// <summary>"1d", "2w" or "12h"; empty is no time.</summary>
+        /// <summary>Days or weeks, such as "1d" or "2w"; empty is no time.</summary>
         private static TimeSpan Duration(string text)
         {
             if (string.IsNullOrEmpty(text))
                 return TimeSpan.Zero;
             int count = int.Parse(text.Substring(0, text.Length - 1));
-            switch (text[text.Length - 1])
-            {
-                case 'h':
-                    return TimeSpan.FromHours(count);
-                case 'w':
-                    return TimeSpan.FromDays(7 * count);
-                default:
-                    return TimeSpan.FromDays(count);
-            }
+            return TimeSpan.FromDays(text.EndsWith("w") ? 7 * count : count);
         }
 
         /// <summary>
