@@ -234,6 +234,9 @@ namespace DRAVETIA
                 // collectorUrl are ignored.
                 if (!SdkStarted)
                 {
+                    // Assigned before the managers are made, so an empty key throws with nothing
+                    // started and SdkStarted still false.
+                    this.GameKey = gameKey;
                     Scheduler = new Scheduler();
                     ConfigurationManager = new ConfigurationManager();
                     ConfigurationManager.Init();
@@ -248,13 +251,10 @@ namespace DRAVETIA
 
                     InitManager = new InitManager();
 
-                    // Assigned after the managers exist but before SdkStarted, so an empty key
-                    // throws with SdkStarted still false.
-                    this.GameKey = gameKey;
                     Environment = environment;
                     EventManager.CollectorURL = Utils.FormatAddress(collectorUrl);
                     SdkStarted = true;
-                    SDKEvents.OnSessionStart += delegate { SessionStarted = true; Logger.LogDebug("Session started"); };
+                    SDKEvents.OnSessionStart += OnSessionStart;
                     // SdkStarted must already be true here, or RecordEvent throws.
                     RecordEvent(new EventSdkStarted());
                     // Runs as a coroutine, so SessionStarted becomes true only later, and
@@ -294,6 +294,8 @@ namespace DRAVETIA
                     ConfigurationManager.Dispose();
                     ConfigurationManager = null;
 
+                    SDKEvents.OnSessionStart -= OnSessionStart;
+                    SessionStarted = false;
                     SdkStarted = false;
                 }
                 else
@@ -447,6 +449,15 @@ namespace DRAVETIA
             // Raised only after the event is recorded. The handler added in StartSDK turns
             // SessionStarted on from this trigger.
             SDKEvents.TriggerOnSessionStart(SessionManager.SessionID);
+        }
+
+        /// <summary>
+        /// Added to SDKEvents.OnSessionStart by StartSDK and removed by StopSDK.
+        /// </summary>
+        void OnSessionStart(string sessionId)
+        {
+            SessionStarted = true;
+            Logger.LogDebug("Session started");
         }
 
         /// <summary>

@@ -68,17 +68,20 @@ namespace DRAVETIA {
 
 		private void ExtractDeviceDetails() {
 			// Every value here must be non-empty, or AddDeviceDetails throws and the constructor
-			// fails. This includes GetManufacturer, which returns null after a failed lookup.
+			// fails.
 			AddDeviceDetails (REPR_DEVICE_DETAILS_DEVICE, UnityEngine.SystemInfo.deviceModel);
 			AddDeviceDetails (REPR_DEVICE_DETAILS_OS, UnityEngine.SystemInfo.operatingSystem);
 			AddDeviceDetails (REPR_DEVICE_DETAILS_SDK_VERSION, "1.6");
 			AddDeviceDetails (REPR_DEVICE_DETAILS_GAME_VERSION, UnityEngine.Application.version);
 			AddDeviceDetails (REPR_DEVICE_DETAILS_UNITY_VERSION, UnityEngine.Application.unityVersion);
 			AddDeviceDetails (REPR_DEVICE_DETAILS_LANGUAGE, UnityEngine.Application.systemLanguage.ToString());
-			AddDeviceDetails (REPR_DEVICE_DETAILS_MANUFACTURER, GetManufacturer());
 
-			// Installer name is optional, so it is checked here instead of letting
-			// AddDeviceDetails throw.
+			// Installer name and manufacturer are optional, so they are checked here instead of
+			// letting AddDeviceDetails throw. GetManufacturer returns null after a failed lookup.
+			string manufacturer = GetManufacturer();
+			if(!string.IsNullOrEmpty(manufacturer)){
+				AddDeviceDetails (REPR_DEVICE_DETAILS_MANUFACTURER, manufacturer);
+			}
 			if(!string.IsNullOrEmpty(UnityEngine.Application.installerName)){
 				AddDeviceDetails (REPR_DEVICE_DETAILS_INSTALLER, UnityEngine.Application.installerName);
 			}
@@ -150,13 +153,12 @@ namespace DRAVETIA {
 			float timer = 0f;
 			bool timedout = false;
 			while (!asyncIdentifierRetrieved && asyncCall) {
-				// Time.deltaTime is scaled, so the timeout follows game time; with timeScale at 0
-				// it never advances.
+				// Unscaled, so the timeout also runs out while the game is paused (timeScale 0).
 				if (timer > TIMEOUT_EXTRACT_SECONDS) {
 					timedout = true;
 					break;
 				}
-				timer += UnityEngine.Time.deltaTime;
+				timer += UnityEngine.Time.unscaledDeltaTime;
 				yield return null;
 			}
 
@@ -177,11 +179,12 @@ namespace DRAVETIA {
 		private string GetAndroidIdDeviceIdentifier() {
 			string tmp = null;
 		
-			UnityEngine.AndroidJavaClass cls = new UnityEngine.AndroidJavaClass("com.unity3d.player.UnityPlayer");
-			UnityEngine.AndroidJavaObject activity = cls.GetStatic<UnityEngine.AndroidJavaObject>("currentActivity");
-			UnityEngine.AndroidJavaObject resolver = activity.Call<UnityEngine.AndroidJavaObject>("getContentResolver");
-			UnityEngine.AndroidJavaClass secure = new UnityEngine.AndroidJavaClass("android.provider.Settings$Secure");
-			tmp = secure.CallStatic<string>("getString", resolver, "android_id");
+			using (UnityEngine.AndroidJavaClass cls = new UnityEngine.AndroidJavaClass("com.unity3d.player.UnityPlayer"))
+			using (UnityEngine.AndroidJavaObject activity = cls.GetStatic<UnityEngine.AndroidJavaObject>("currentActivity"))
+			using (UnityEngine.AndroidJavaObject resolver = activity.Call<UnityEngine.AndroidJavaObject>("getContentResolver"))
+			using (UnityEngine.AndroidJavaClass secure = new UnityEngine.AndroidJavaClass("android.provider.Settings$Secure")) {
+				tmp = secure.CallStatic<string>("getString", resolver, "android_id");
+			}
 		  	
 			return tmp;
 		}
@@ -211,8 +214,9 @@ namespace DRAVETIA {
 					manufacturer = "apple";				
 					break;		
 				case Platform.ANDROID: 
-					UnityEngine.AndroidJavaClass cls = new UnityEngine.AndroidJavaClass("android.os.Build");
-					manufacturer = cls.GetStatic<string>("MANUFACTURER");													
+					using (UnityEngine.AndroidJavaClass cls = new UnityEngine.AndroidJavaClass("android.os.Build")) {
+						manufacturer = cls.GetStatic<string>("MANUFACTURER");
+					}
 					break;						
 				default:				
 					// Keeps the first run of letters after any leading text and drops everything

@@ -6,7 +6,7 @@ namespace DRAVETIA {
 		/// Lowercased enum name, as sent in the "environment" field of wallet sync.
 		/// </summary>
 		internal static string ToLowercase (this Environment environment) {
-			return environment.ToString().ToLower ();
+			return environment.ToString().ToLowerInvariant ();
 		}
 	}
 }

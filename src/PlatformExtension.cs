@@ -4,7 +4,7 @@ using UnityEngine;
 namespace DRAVETIA {
 	internal static class PlatformExtension {
 		internal static string ToLowercase (this Platform platform) {
-			return platform.ToString().ToLower ();
+			return platform.ToString().ToLowerInvariant ();
 		}
 
 		/// <summary>

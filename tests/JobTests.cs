@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using System.Threading;
 using DRAVETIA;
@@ -9,6 +11,7 @@ using DRAVETIA.API;
 using DRAVETIA.API.Authorizer;
 using DRAVETIA.Core;
 using DRAVETIA.Event;
+using DRAVETIA.Event.Internal;
 using DRAVETIA.Init;
 using DRAVETIA.Leaderboard;
 using DRAVETIA.Promo;
@@ -48,6 +51,33 @@ namespace Dravetia.Tests
             Assert.Equal("wifi", (string)started["parameters"]["connection_type"]);
             Assert.True(Guid.TryParse(sdk.GetCytaToUserId(), out _));
             Assert.Equal("1.0.0", (string)JsonNode.Parse(sdk.GetDeviceInformation())["device_details"]["game_version"]);
+
+            // A Turkish Android device in Istanbul (UTC+3), started for production; the manufacturer's JNI lookup fails here.
+            FieldInfo platform = typeof(CytaTo).GetField("platform", BindingFlags.NonPublic | BindingFlags.Instance);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            string zone = System.Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                platform.SetValue(sdk, DRAVETIA.Platform.ANDROID);
+                CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+                System.Environment.SetEnvironmentVariable("TZ", "Europe/Istanbul");
+                TimeZoneInfo.ClearCachedData();
+                sdk.StopSDK();
+                sdk.StartSDK(GameKey, DRAVETIA.Environment.PRODUCTION, Backend.Url);
+                WaitFor(() => Events("sessionStarted", SessionId).Count == 1);
+                started = Events("sessionStarted", SessionId)[0];
+                Assert.Equal(new[] { "production", "android", "wifi", "UTC0300" }, new[] { (string)started["environment"], (string)started["platform"], (string)started["parameters"]["connection_type"], (string)started["parameters"]["timezone"] });
+                Assert.Null(started["parameters"]["device_details"]["manufacturer"]);
+                // The clock is read for every session; each read must give the same offset.
+                Assert.All(Enumerable.Range(0, 20), i => Assert.Equal("UTC0300", new EventSessionStarted().GetParam("timezone")));
+            }
+            finally
+            {
+                platform.SetValue(sdk, DRAVETIA.Platform.DESKTOP);
+                CultureInfo.CurrentCulture = culture;
+                System.Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]
@@ -226,9 +256,20 @@ namespace Dravetia.Tests
                 away.Dispose();
                 sdk.Settings.APIServerURL = away.Url;
                 Assert.Null(SaveScore(2, 5, me));
+                // A score for a leaderboard the server doesn't know: the resend stops there.
+                SaveScore(99, 1, me);
                 sdk.Settings.APIServerURL = server.Url;
                 LeaderboardScoreResult result = Call<APIResponse<LeaderboardScoreResult, string>>(done => LeaderboardAPI.GetLeaderboard(2, me, r => done(r))).Data;
                 Assert.Equal(805, result.CurrentUser.TotalScore);
+
+                // The next session finds only the unsent score queued.
+                var queue = (FileQueue<LeaderboardScoreUpdate>)typeof(LeaderboardAPI).GetField("queueScore", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                object prefs = typeof(FileQueue<LeaderboardScoreUpdate>).GetField("Prefs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(queue);
+                string file = (string)prefs.GetType().GetField("path", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(prefs);
+                JsonArray saved = JsonNode.Parse((string)JsonNode.Parse(File.ReadAllText(file))["queue"]).AsArray();
+                Assert.Equal(new long[] { 99 }, saved.Select(s => (long)s["leaderboard_id"]));
+                queue.Dequeue();
+                queue.Save();
             }
         }
 
@@ -344,6 +385,18 @@ namespace Dravetia.Tests
                 .SetStateChangeHandler(r => code = r.Code).Build().Send();
             WaitFor(() => task.Finished);
             Assert.Equal(401, code);
+
+            // Signed without a header of its own, with a value that must be escaped, and sent twice.
+            var codes = new List<long>();
+            APIRequest request = APIRequest.Builder().SetHost(Backend.Url).SetPath("init").SetMethod(APIMethod.GET).SetTimeout(5)
+                .SetParameters(new Dictionary<string, string> { { "note", "a b&c=d#e" } }).SetAuthorizer(new MD5Authorizer())
+                .SetStateChangeHandler(r => { if (r.IsDone) codes.Add(r.Code); }).Build();
+            foreach (int send in new[] { 1, 2 })
+            {
+                task = request.Send();
+                WaitFor(() => task.Finished);
+            }
+            Assert.Equal(new long[] { 200, 200 }, codes);
 
             Assert.Contains("Host", Assert.Throws<ArgumentException>(() => APIRequest.Builder().SetMethod(APIMethod.GET).SetTimeout(5).Build()).Message);
             Assert.Contains("Method", Assert.Throws<ArgumentException>(() => APIRequest.Builder().SetHost(Backend.Url).SetTimeout(5).Build()).Message);

@@ -38,6 +38,8 @@ namespace Dravetia.Tests
             using (var buffer = new EventBuffer(dir))
             {
                 buffer.Push("0123456789");
+                // Longer than a stored event may be read back: refused, so it cannot clear the others.
+                Assert.False(buffer.Push(new string('x', 9996)));
                 Assert.True(buffer.Swap());
                 buffer.Push("abcdefghij");
                 buffer.Push("ABCDEFGHIJ");
@@ -90,7 +92,7 @@ namespace Dravetia.Tests
             File.WriteAllBytes(outFile, bytes);
             using (var buffer = new EventBuffer(dir))
             {
-                Assert.Equal(new string[] { null }, buffer.ReadBatch());
+                Assert.Empty(buffer.ReadBatch());
                 Assert.Empty(buffer.ReadBatch());
             }
             Assert.Equal(0, new FileInfo(outFile).Length);
@@ -110,6 +112,21 @@ namespace Dravetia.Tests
             LeaderboardScoreUpdate first = restarted.Dequeue();
             Assert.Equal(new object[] { 3L, 30L, "user3" }, new object[] { first.LeaderboardId, first.Score, first.CurrentUser.CytaToUserId });
             Assert.Equal(new long[] { 1, 2 }, new[] { restarted.Dequeue().LeaderboardId, restarted.Dequeue().LeaderboardId });
+
+            // Saved while another thread changes it: Save must not read the queue mid-change.
+            for (int i = 0; i < 50; i++)
+                queue.Enqueue(new LeaderboardScoreUpdate { CurrentUser = new LeaderboardUser() });
+            var writer = new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < 200000; i++)
+                {
+                    queue.Enqueue(new LeaderboardScoreUpdate { CurrentUser = new LeaderboardUser() });
+                    queue.Dequeue();
+                }
+            });
+            writer.Start();
+            while (writer.IsAlive)
+                queue.Save();
         }
 
         [Fact]
@@ -204,6 +221,11 @@ namespace Dravetia.Tests
             LeaderboardScore score = new LeaderboardScore().FromJson(Documented("LeaderboardScore.cs"));
             Assert.Equal(new long[] { 250, 1, 1 }, new[] { score.TotalScore, score.Position, score.LeaderboardId });
             Assert.Equal(121L, score.CurrentUser.Data["speed"]);
+
+            // The documented config has no sort type or time partition.
+            LeaderboardConfig config = new LeaderboardConfig().FromJson(Documented("LeaderboardConfig.cs"));
+            Assert.Equal(new object[] { LeaderboardSortType.UNKNOWN, LeaderboardTimePartition.UNKNOWN, 100L }, new object[] { config.Properties.SortType, config.Properties.TimerPartition, config.Properties.TopRankingCount });
+            Assert.Contains("\"user_list\":[]", new LeaderboardScoreResult().FromJson("{}").ToJson());
         }
 
         [Fact]
@@ -230,18 +252,26 @@ namespace Dravetia.Tests
         }
 
         [Fact]
-        public void PromoManagerRefusesAPromoIdThatLeavesThePromosFolder()
+        public void PromoManagerKeepsNoFailedImageAndRefusesAPromoIdThatLeavesThePromosFolder()
         {
             CytaTo sdk = Start();
             using (var server = new BackendServer())
             {
-                server.Data["promos"].AsArray().Add(new JsonObject { ["promoId"] = "x/../../escape", ["link"] = "https://store.example", ["trigger"] = "escape" });
+                JsonArray promos = server.Data["promos"].AsArray();
+                promos.Add(new JsonObject { ["promoId"] = "broken", ["link"] = "https://store.example", ["trigger"] = "broken", ["assetUrl"] = server.Url + "/assets/missing" });
+                promos.Add(new JsonObject { ["promoId"] = "x/../../escape", ["link"] = "https://store.example", ["trigger"] = "escape" });
                 sdk.Settings.APIServerURL = server.Url;
                 PromoManager.Instance.Init();
                 WaitFor(() => PromoManager.Instance.GetPromoById("double-coins") != null);
                 Host.RunFor(0.5);
                 Assert.Null(PromoManager.Instance.GetPromoById("x/../../escape"));
                 Assert.Empty(Directory.GetFiles(Application.persistentDataPath, "escape*"));
+                Assert.Null(PromoManager.Instance.GetPromoById("broken"));
+
+                // Once the server has the image, the next load downloads it.
+                promos[2].AsObject().Remove("assetUrl");
+                PromoManager.Instance.LoadPromos();
+                WaitFor(() => PromoManager.Instance.GetPromoById("broken") != null);
             }
         }
 

@@ -36,7 +36,8 @@ namespace DRAVETIA.API
 
         /// <summary>
         /// Headers and Parameters are copied so later builder changes do not affect this request.
-        /// Both stay null when the builder never set them.
+        /// Parameters stays null when the builder never set it; Headers then starts empty, so
+        /// AuthorizeRequest can add its header.
         /// </summary>
         private APIRequest(APIRequesBuilder builder)
         {
@@ -52,6 +53,10 @@ namespace DRAVETIA.API
             if (!(builder.Headers is null))
             {
                 Headers = new Dictionary<string, string>(builder.Headers);
+            }
+            else
+            {
+                Headers = new Dictionary<string, string>();
             }
             if (!(builder.Parameters is null))
             {
@@ -142,9 +147,7 @@ namespace DRAVETIA.API
         }
 
         /// <summary>
-        /// Signs the full URL plus body. When an authorizer is set but no header was ever added,
-        /// Headers is null and Add throws. Adding a second time on the same request throws on the
-        /// duplicate key.
+        /// Signs the full URL plus body. Sending the same request again replaces the header.
         /// </summary>
         private void AuthorizeRequest()
         {
@@ -152,7 +155,7 @@ namespace DRAVETIA.API
             {
                 var key = Authorizer.BuildToken(BuildRequestURL(), Body);
                 Logger.LogDebug("AuthorizeKey added to request headers");
-                Headers.Add("x-fr-authorizer", key);
+                Headers["x-fr-authorizer"] = key;
             }
         }
 
@@ -165,7 +168,8 @@ namespace DRAVETIA.API
                 var i = 0;
                 foreach (var param in Parameters)
                 {
-                    requestURL += $"{param.Key}={param.Value}";
+                    // Escaped, so spaces, '&', '=' or '#' in a value reach the server as sent.
+                    requestURL += $"{Uri.EscapeDataString(param.Key)}={Uri.EscapeDataString(param.Value ?? "")}";
                     // An ampersand is added only between pairs, never after the last one.
                     if (++i < Parameters.Count)
                     {

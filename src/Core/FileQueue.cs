@@ -90,9 +90,12 @@ namespace DRAVETIA.Core
         public void Save()
         {
             var serialized = new StringBuilder("");
-            foreach (T x in queue)
+            lock (queueLock)
             {
-                serialized.Append(x.ToJson() + ",");
+                foreach (T x in queue)
+                {
+                    serialized.Append(x.ToJson() + ",");
+                }
             }
 
             Prefs.SetString("queue", "[" + serialized.ToString(0, serialized.Length == 0 ? 0 : serialized.Length - 1) + "]");

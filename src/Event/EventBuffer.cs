@@ -189,8 +189,9 @@ namespace DRAVETIA.Event
             byte[] m = Encoding.UTF8.GetBytes(obj);
             byte[] i = BitConverter.GetBytes(m.Length);
 
-            // Check we have enough capacity to push this event.
-            if (stream.Length + m.Length < Core.SingletonBehaviour<CytaTo>.Instance.Settings.EventBufferMaxFileSizeBytes)
+            // Check we have enough capacity to push this event, and that it is no longer than
+            // ExtractEventFromStream accepts, which would otherwise clear the file.
+            if (m.Length <= MAX_EVENT_SIZE_BYTES - EVENT_BLOCK_SIZE_LENGTH && stream.Length + m.Length < Core.SingletonBehaviour<CytaTo>.Instance.Settings.EventBufferMaxFileSizeBytes)
             {
                 List<byte> list = new List<byte>();
                 list.AddRange(i);
@@ -205,8 +206,8 @@ namespace DRAVETIA.Event
         }
 
         /// <summary>
-        /// Returns the offset just past the last event taken, or 0 when none was taken. At EOF the
-        /// stream is rewound to 0.
+        /// Returns the offset just past the last event taken, or 0 when none was taken or a
+        /// corrupt record cleared the stream. At EOF the stream is rewound to 0.
         /// </summary>
         static int ReadEvents(Stream stream, IList<string> events, int offset = 0)
         {
@@ -226,7 +227,12 @@ namespace DRAVETIA.Event
                     // our given limit. If not, stop here.
                     return offset;
                 }
-                events.Add(ExtractEventFromStream(stream, eventLength));
+                string evt = ExtractEventFromStream(stream, eventLength);
+                if (evt == null)
+                {
+                    return 0;
+                }
+                events.Add(evt);
                 previousEventSize = previousEventSize + eventLength + EVENT_BLOCK_SIZE_LENGTH;
                 offset = offset + eventLength + EVENT_BLOCK_SIZE_LENGTH;
             }

@@ -220,11 +220,12 @@ namespace DRAVETIA.Leaderboard
                 );
                 yield return new WaitUntil(() => task.Finished);
 
-                // On failure the batch stops and leaves the item queued; the queue is not saved,
-                // so items already dequeued in memory still remain in the file.
+                // On failure the batch stops and leaves the item queued; the queue is saved, so
+                // items already sent are not sent again after a restart.
                 if (apiResponse.IsError)
                 {
                     SendingScores = false;
+                    queueScore.Save();
                     yield break;
                 }
 
@@ -238,6 +239,7 @@ namespace DRAVETIA.Leaderboard
                 else if (requestStatus == 500)
                 {
                     SendingScores = false;
+                    queueScore.Save();
                     yield break;
                 }
                 // Consider the request invalid.
@@ -250,7 +252,6 @@ namespace DRAVETIA.Leaderboard
                 }
             }
             SendingScores = false;
-            // The queue is persisted only after a full pass completes.
             queueScore.Save();
         }
     }

@@ -74,15 +74,15 @@ namespace DRAVETIA.Leaderboard
             var data = base.ToDictionary();
             // The output uses the same format that FromDictionary parses, so a serialized config
             // can be read back.
-            data.Add("close_date", ClosingDate.ToString("yyyy-MM-dd"));
+            data.Add("close_date", ClosingDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
             data.Add("config_id", ConfigId);
             data.Add("data", Data);
             data.Add("id", Id);
             data.Add("name", Name);
-            data.Add("open_date", OpeningDate.ToString("yyyy-MM-dd"));
+            data.Add("open_date", OpeningDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
             // Properties must be set, by FromDictionary or otherwise, before this call.
             data.Add("properties", Properties.ToDictionary());
-            data.Add("score_type", ScoreType.ToString().ToLowerInvariant());
+            data.Add("score_type", ScoreType?.ToLowerInvariant());
             data.Add("status", Status.ToString().ToLowerInvariant());
             return data;
         }

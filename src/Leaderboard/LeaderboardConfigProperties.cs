@@ -16,8 +16,8 @@ namespace DRAVETIA.Leaderboard
         public long UserRankingPrevCount { get; private set; }
 
         /// <summary>
-        /// A null dictionary leaves all fields unchanged. The numeric and flag keys are optional,
-        /// but the three enum keys below must be present.
+        /// A null dictionary leaves all fields unchanged. Every key is optional; a missing enum key
+        /// gives UNKNOWN.
         /// </summary>
         public override LeaderboardConfigProperties FromDictionary(IDictionary<string, object> dictionary)
         {
@@ -31,10 +31,10 @@ namespace DRAVETIA.Leaderboard
                 UserRankingPrevCount = DictionaryExtensions.GetValueOrDefault<long>(dictionary, "user_ranking_previous_count");
                 
                 // Each wire string is uppercased before the enum lookup, for example "last_show"
-                // becomes "LAST_SHOW", so it needs a non-null value.
-                CalculationType = DictionaryExtensions.GetValueOrDefault<string>(dictionary, "mechanism").ToUpperInvariant().GetEnumFromString<LeaderboardCalculationType>();
-                SortType = DictionaryExtensions.GetValueOrDefault<string>(dictionary, "type").ToUpperInvariant().GetEnumFromString<LeaderboardSortType>();
-                TimerPartition = DictionaryExtensions.GetValueOrDefault<string>(dictionary, "time_partition").ToUpperInvariant().GetEnumFromString<LeaderboardTimePartition>();
+                // becomes "LAST_SHOW"; a missing one stays null.
+                CalculationType = (DictionaryExtensions.GetValueOrDefault<string>(dictionary, "mechanism")?.ToUpperInvariant()).GetEnumFromString<LeaderboardCalculationType>();
+                SortType = (DictionaryExtensions.GetValueOrDefault<string>(dictionary, "type")?.ToUpperInvariant()).GetEnumFromString<LeaderboardSortType>();
+                TimerPartition = (DictionaryExtensions.GetValueOrDefault<string>(dictionary, "time_partition")?.ToUpperInvariant()).GetEnumFromString<LeaderboardTimePartition>();
             }
 
             return this;

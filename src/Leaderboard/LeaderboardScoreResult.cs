@@ -217,15 +217,18 @@ namespace DRAVETIA.Leaderboard
             data.Add("leaderboard", CurrentLeaderboard?.ToDictionary());
             data.Add("user", CurrentUser?.ToDictionary());
 
+            // A null UserList or UserTop is written as an empty list, so "user_list" and "top"
+            // are always present in the output.
             var userList = new List<IDictionary<string,object>>();
-            foreach (var leaderboardScore in UserList)
+            if (UserList != null)
             {
-                userList.Add(leaderboardScore.ToDictionary());
+                foreach (var leaderboardScore in UserList)
+                {
+                    userList.Add(leaderboardScore.ToDictionary());
+                }
             }
             data.Add("user_list", userList);
 
-            // A null UserTop is written as an empty list, so "top" is always present in the
-            // output.
             var topList = new List<IDictionary<string, object>>();
             if (UserTop != null)
             {

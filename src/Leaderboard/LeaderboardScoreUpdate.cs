@@ -46,7 +46,7 @@ namespace DRAVETIA.Leaderboard
             data.Add("user", CurrentUser.ToDictionary());
             // The value is formatted as it is, without conversion, so a local time gets a trailing
             // Z without any shift.
-            data.Add("ts", TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+            data.Add("ts", TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture));
             return data;
         }
     }

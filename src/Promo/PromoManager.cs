@@ -83,7 +83,7 @@ namespace DRAVETIA.Promo
             if (_promoCollection != null)
             {
                 PromoEntity promo = _promoCollection.PromoList.Find(x => x.PromoId.ToLowerInvariant() == promoId.ToLowerInvariant());
-                // Reads the file again on every lookup, creating a new Texture2D each time.
+                // Reads the file again on every lookup, into the promo's Texture2D.
                 LoadTexture(promo);
                 return promo != null && promo.Texture != null ? promo : null;
             }
@@ -142,11 +142,13 @@ namespace DRAVETIA.Promo
 
         private IEnumerator DownloadRemoteTextureCR(PromoEntity promo)
         {
-            WWW www = new WWW(promo.AssetUrl);
-            yield return www;
+            using (WWW www = new WWW(promo.AssetUrl))
+            {
+                yield return www;
 
-            // Saves whatever bytes came back without checking for a download error.
-            promo.TextureDownloaded = SaveTexture(promo, www.bytes);
+                // A failed download saves nothing, so the next LoadPromos downloads it again.
+                promo.TextureDownloaded = string.IsNullOrEmpty(www.error) && SaveTexture(promo, www.bytes);
+            }
         }
 
         #endregion
@@ -191,8 +193,12 @@ namespace DRAVETIA.Promo
                 string filename = GeneratePromoFilename(promo);
                 if (File.Exists(filename) == true)
                 {
-                    // A 2x2 placeholder; LoadImage resizes it to the decoded image.
-                    promo.Texture = new Texture2D(2, 2); //The size doesn't matter, LoadImage will resize accordingly 
+                    // A 2x2 placeholder made on the first load only; LoadImage resizes it to the
+                    // decoded image.
+                    if (promo.Texture == null)
+                    {
+                        promo.Texture = new Texture2D(2, 2); //The size doesn't matter, LoadImage will resize accordingly 
+                    }
                     promo.Texture.LoadImage(File.ReadAllBytes(filename));
                     return true;
                 }

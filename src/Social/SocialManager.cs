@@ -35,14 +35,14 @@ namespace DRAVETIA.Social {
 
 			float timer = 0f;
 			bool timedout = false;
-			// The limit comes from SocialTrackingLoginTimeOutSeconds and is counted in scaled
-			// frame time.
+			// The limit comes from SocialTrackingLoginTimeOutSeconds and is counted in unscaled
+			// frame time, so it also runs out while the game is paused.
 			while (!loginCompleted) {
 				if (timer > CytaTo.Instance.Settings.SocialTrackingLoginTimeOutSeconds) {
 					timedout = true;
 					break;
 				}
-				timer += Time.deltaTime;
+				timer += Time.unscaledDeltaTime;
 				yield return null;
 			}
 

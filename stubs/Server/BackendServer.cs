@@ -151,8 +151,9 @@ namespace Server
                 var promos = new JsonArray();
                 foreach (JsonNode promo in Data["promos"].AsArray())
                 {
+                    // A promo may name its image's URL; else the image is served here.
                     JsonObject copy = promo.DeepClone().AsObject();
-                    copy["assetUrl"] = Url + "/assets/" + promo["promoId"] + ".png";
+                    copy["assetUrl"] ??= Url + "/assets/" + promo["promoId"] + ".png";
                     promos.Add(copy);
                 }
                 return new JsonObject { ["promos"] = promos };

@@ -137,8 +137,8 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>There is no Java VM here: every use throws.</summary>
-    public class AndroidJavaObject
+    /// <summary>There is no Java VM here: every use throws, so none is ever made to dispose.</summary>
+    public class AndroidJavaObject : IDisposable
     {
         public AndroidJavaObject()
         {
@@ -156,6 +156,11 @@ namespace UnityEngine
         }
 
         public T CallStatic<T>(string methodName, params object[] args)
+        {
+            throw new NotSupportedException("No Java VM on this platform");
+        }
+
+        public void Dispose()
         {
             throw new NotSupportedException("No Java VM on this platform");
         }

@@ -106,11 +106,11 @@ namespace UnityEngine
         private static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         private static double lastFrame;
 
-        /// <summary>One frame: sets Time.deltaTime (capped at a third of a second, as the engine does) and steps every started coroutine once.</summary>
+        /// <summary>One frame: sets Time.deltaTime (capped at a third of a second, as the engine does; the stand-in has no time scale, so unscaledDeltaTime is the same) and steps every started coroutine once.</summary>
         public static void Frame()
         {
             double now = clock.Elapsed.TotalSeconds;
-            Time.deltaTime = (float)Math.Min(now - lastFrame, 1.0 / 3);
+            Time.deltaTime = Time.unscaledDeltaTime = (float)Math.Min(now - lastFrame, 1.0 / 3);
             lastFrame = now;
             foreach (Coroutine coroutine in running.ToArray())
             {
@@ -195,5 +195,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
+        public static float unscaledDeltaTime { get; internal set; }
     }
 }

@@ -44,12 +44,12 @@ namespace DRAVETIA.Event.Internal {
 		}
 
 		private string GetConnectionType () {
-			return Network.GetNetworkConnectionType().ToString().ToLower();
+			return Network.GetNetworkConnectionType().ToString().ToLowerInvariant();
 		}
 
 		private string GetTimezone () {
 			// Gives a whole-hour offset only: UTC+5:30 gives "UTC0500" and UTC-3 gives "UTC-0300".
-			return string.Format ("UTC{0:00}00", (int)(DateTime.Now - DateTime.UtcNow).TotalHours);
+			return string.Format ("UTC{0:00}00", (int)DateTimeOffset.Now.Offset.TotalHours);
 		}
 	}
 }

@@ -112,8 +112,8 @@ namespace UnityEngine.Networking
 
 namespace UnityEngine
 {
-    /// <summary>Downloads the URL's bytes; yield it to wait until it is done.</summary>
-    public sealed class WWW : CustomYieldInstruction
+    /// <summary>Downloads the URL's bytes; yield it to wait until it is done. The download holds nothing to release at Dispose.</summary>
+    public sealed class WWW : CustomYieldInstruction, IDisposable
     {
         private readonly System.Threading.Tasks.Task<byte[]> download;
 
@@ -133,9 +133,19 @@ namespace UnityEngine
             get { return download.Status == System.Threading.Tasks.TaskStatus.RanToCompletion ? download.Result : new byte[0]; }
         }
 
+        /// <summary>Why the download failed, an HTTP error status included; null while it runs or after it succeeded.</summary>
+        public string error
+        {
+            get { return download.IsFaulted ? download.Exception.GetBaseException().Message : null; }
+        }
+
         public override bool keepWaiting
         {
             get { return !isDone; }
+        }
+
+        public void Dispose()
+        {
         }
     }
 
