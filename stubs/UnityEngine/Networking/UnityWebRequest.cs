@@ -112,14 +112,15 @@ namespace UnityEngine.Networking
 
 namespace UnityEngine
 {
-    /// <summary>Downloads the URL's bytes; yield it to wait until it is done. The download holds nothing to release at Dispose.</summary>
+    /// <summary>Downloads the URL's bytes; yield it to wait until it is done. Dispose stops a download still running.</summary>
     public sealed class WWW : CustomYieldInstruction, IDisposable
     {
+        private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private readonly System.Threading.Tasks.Task<byte[]> download;
 
         public WWW(string url)
         {
-            download = Networking.UnityWebRequest.Client.GetByteArrayAsync(url);
+            download = Networking.UnityWebRequest.Client.GetByteArrayAsync(url, cancel.Token);
         }
 
         public bool isDone
@@ -146,6 +147,8 @@ namespace UnityEngine
 
         public void Dispose()
         {
+            cancel.Cancel();
+            cancel.Dispose();
         }
     }
 
