@@ -127,7 +127,7 @@ namespace DRAVETIA.Event
                     sent = false;
                     HttpRequest request = new HttpRequest(Utils.FormatURI(Settings.COLLECTOR_URI_PATTERN, CollectorURL));
                     request.HTTPMethod = HttpRequest.HTTPMethodType.POST;
-                    request.Body = "[" + string.Join(",", batch.FindAll(record => record != null)) + "]";
+                    request.Body = "[" + string.Join(",", batch) + "]";
                     request.Timeout = CytaTo.Instance.Settings.HttpRequestCollectTimeoutSeconds;
                     yield return CytaTo.Instance.StartCoroutine(Network.SendRequest(request, (int statusCode, string data, string error) =>
                     {
