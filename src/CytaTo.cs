@@ -523,7 +523,7 @@ namespace DRAVETIA
         public void Sync(IDictionary<string, object> wallet, Action<string> onSuccess, Action<string> onError = null)
         {
             // In both early returns neither onSuccess nor onError is called.
-            if (!SingletonBehaviour<CytaTo>.Instance.SdkStarted)
+            if (!Instance.SdkStarted)
             {
                 Logger.LogDebug("You must first start the SDK via the StartSDK method.");
                 return;
@@ -534,13 +534,13 @@ namespace DRAVETIA
                 return;
             }
 
-            SingletonBehaviour<CytaTo>.Instance.StartCoroutine(UserManager.Sync(wallet, DeviceManager.DeviceEntity, onSuccess, onError));
+            Instance.StartCoroutine(UserManager.Sync(wallet, DeviceManager.DeviceEntity, onSuccess, onError));
         }
 
         void OnApplicationQuit()
         {
             PlayerData.Save();
-            SingletonBehaviour<CytaTo>.Instance.StopSDK();
+            Instance.StopSDK();
         }
     }
 }

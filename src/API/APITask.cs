@@ -14,7 +14,7 @@ namespace DRAVETIA.API
         /// <summary>
         /// autoStart defaults to true, so creating the task starts the request at once.
         /// </summary>
-        private APITask(IEnumerator coroutine, bool autoStart = true) : base(SingletonBehaviour<CytaTo>.Instance, coroutine, autoStart)
+        private APITask(IEnumerator coroutine, bool autoStart = true) : base(CytaTo.Instance, coroutine, autoStart)
         {
         }
 

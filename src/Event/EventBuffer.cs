@@ -191,7 +191,7 @@ namespace DRAVETIA.Event
 
             // Check we have enough capacity to push this event, and that it is no longer than
             // ExtractEventFromStream accepts, which would otherwise clear the file.
-            if (m.Length <= MAX_EVENT_SIZE_BYTES - EVENT_BLOCK_SIZE_LENGTH && stream.Length + m.Length < Core.SingletonBehaviour<CytaTo>.Instance.Settings.EventBufferMaxFileSizeBytes)
+            if (m.Length <= MAX_EVENT_SIZE_BYTES - EVENT_BLOCK_SIZE_LENGTH && stream.Length + m.Length < CytaTo.Instance.Settings.EventBufferMaxFileSizeBytes)
             {
                 List<byte> list = new List<byte>();
                 list.AddRange(i);
@@ -221,7 +221,7 @@ namespace DRAVETIA.Event
                 // previousEventSize already includes each earlier prefix. Example with a 1048576
                 // limit: after 1048000 bytes, a 600-byte event makes 1048600 > 1048572, so it is
                 // left for the next batch.
-                if (previousEventSize + eventLength > (Core.SingletonBehaviour<CytaTo>.Instance.Settings.EventBufferMaxBatchSizeBytes - EVENT_BLOCK_SIZE_LENGTH))
+                if (previousEventSize + eventLength > (CytaTo.Instance.Settings.EventBufferMaxBatchSizeBytes - EVENT_BLOCK_SIZE_LENGTH))
                 {
                     // We are going to increment batch size with this event, so lets make sure it is still within 
                     // our given limit. If not, stop here.

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using DRAVETIA.API;
 using DRAVETIA.API.Authorizer;
-using DRAVETIA.Core;
 using UnityEngine;
 
 namespace DRAVETIA.Promo
@@ -19,7 +18,7 @@ namespace DRAVETIA.Promo
             var apiResponse = defaultErrorResponse;
             var task = APIManager.Get(
                 "promos",
-                new Dictionary<string, string>(){{"game_key", SingletonBehaviour<CytaTo>.Instance.GameKey}},
+                new Dictionary<string, string>(){{"game_key", CytaTo.Instance.GameKey}},
                 (APIResponse<string, string> response) =>
                 {
                     if (response.IsDone)
