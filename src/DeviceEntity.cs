@@ -177,16 +177,12 @@ namespace DRAVETIA {
 		/// Reads Settings.Secure "android_id" through JNI, which needs the Android Java runtime.
 		/// </summary>
 		private string GetAndroidIdDeviceIdentifier() {
-			string tmp = null;
-		
 			using (UnityEngine.AndroidJavaClass cls = new UnityEngine.AndroidJavaClass("com.unity3d.player.UnityPlayer"))
 			using (UnityEngine.AndroidJavaObject activity = cls.GetStatic<UnityEngine.AndroidJavaObject>("currentActivity"))
 			using (UnityEngine.AndroidJavaObject resolver = activity.Call<UnityEngine.AndroidJavaObject>("getContentResolver"))
 			using (UnityEngine.AndroidJavaClass secure = new UnityEngine.AndroidJavaClass("android.provider.Settings$Secure")) {
-				tmp = secure.CallStatic<string>("getString", resolver, "android_id");
+				return secure.CallStatic<string>("getString", resolver, "android_id");
 			}
-		  	
-			return tmp;
 		}
 
 		/// <summary>
@@ -222,7 +218,7 @@ namespace DRAVETIA {
 					// Keeps the first run of letters after any leading text and drops everything
 					// after it, so "Abc X1" becomes "Abc". A model with no letters is returned
 					// unchanged.
-					manufacturer = Regex.Replace((string) UnityEngine.SystemInfo.deviceModel, "(\\b[a-zA-Z]+)(.*)", "$1");;				
+					manufacturer = Regex.Replace(UnityEngine.SystemInfo.deviceModel, "(\\b[a-zA-Z]+)(.*)", "$1");				
 					break;
 				}					
 			}

@@ -104,7 +104,7 @@ namespace DRAVETIA.API
                 www.downloadHandler = new DownloadHandlerBuffer();
                 if (!String.IsNullOrEmpty(Body))
                 {
-                    www.uploadHandler = (UploadHandler)new UploadHandlerRaw(Body.ToByteArray());
+                    www.uploadHandler = new UploadHandlerRaw(Body.ToByteArray());
                 }
 
                 if (Headers != null && Headers.Count > 0)

@@ -44,15 +44,13 @@ namespace DRAVETIA.Init
             {
                 default:
                     yield return null;
-                    var callbackResponse = APIResponse<string, string>.CreateError(apiResponse.Code, apiResponse.Error);
-                    callback(callbackResponse);
+                    callback(APIResponse<string, string>.CreateError(apiResponse.Code, apiResponse.Error));
                     break;
                 
                 case 200:
                     // The callback runs one frame after the request completes.
                     yield return null;
-                    callbackResponse = APIResponse<string, string>.CreateSuccess(apiResponse.Code, apiResponse.Data);
-                    callback(callbackResponse);
+                    callback(APIResponse<string, string>.CreateSuccess(apiResponse.Code, apiResponse.Data));
                     break;
             }
         }

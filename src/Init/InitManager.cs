@@ -34,8 +34,7 @@ namespace DRAVETIA.Init
                         var data = MiniJSON.Json.Deserialize(apiResponse.Data) as System.Collections.Generic.Dictionary<string, object>;
                         if (data != null)
                         {
-                            var entity = new InitEntity();
-                            SDKEvents.TriggerOnInit(entity.FromJson(apiResponse.Data));
+                            SDKEvents.TriggerOnInit(new InitEntity().FromJson(apiResponse.Data));
                         }
                     }
                     catch (Exception e)

@@ -56,20 +56,17 @@ namespace DRAVETIA.Leaderboard
                 yield break;
             }
 
-            var requestStatus = apiResponse.Code;
-            switch (requestStatus)
+            switch (apiResponse.Code)
             {
                 // Only 200 counts as success; any other non-error code is reported as an error.
                 case 200:
                     yield return null;
-                    var leaderboardConfigs = APIResponse<LeaderboardConfigList, string>.CreateSuccess(apiResponse.Code, LeaderboardConfigList.FromJson(apiResponse.Data));
-                    callback(leaderboardConfigs);
+                    callback(APIResponse<LeaderboardConfigList, string>.CreateSuccess(apiResponse.Code, LeaderboardConfigList.FromJson(apiResponse.Data)));
                     break;
 
                 default:
                     yield return null;
-                    var error = APIResponse<LeaderboardConfigList, string>.CreateError(apiResponse.Code, $"Request completed with error {apiResponse.Error}");
-                    callback(error);
+                    callback(APIResponse<LeaderboardConfigList, string>.CreateError(apiResponse.Code, $"Request completed with error {apiResponse.Error}"));
                     break;
             }
         }
@@ -100,19 +97,16 @@ namespace DRAVETIA.Leaderboard
                 yield break;
             }
 
-            var requestStatus = apiResponse.Code;
-            switch (requestStatus)
+            switch (apiResponse.Code)
             {
                 case 200:
                     yield return null;
-                    var leaderboardResult = APIResponse<LeaderboardScoreResult, string>.CreateSuccess(apiResponse.Code, new LeaderboardScoreResult().FromJson(apiResponse.Data));
-                    callback(leaderboardResult);
+                    callback(APIResponse<LeaderboardScoreResult, string>.CreateSuccess(apiResponse.Code, new LeaderboardScoreResult().FromJson(apiResponse.Data)));
                     break;
 
                 default:
                     yield return null;
-                    var error = APIResponse<LeaderboardScoreResult, string>.CreateError(apiResponse.Code, $"Request completed with error {apiResponse.Error}");
-                    callback(error);
+                    callback(APIResponse<LeaderboardScoreResult, string>.CreateError(apiResponse.Code, $"Request completed with error {apiResponse.Error}"));
                     break;
             }
         }
@@ -156,13 +150,11 @@ namespace DRAVETIA.Leaderboard
                 yield break;
             }
 
-            var requestStatus = apiResponse.Code;
-            switch (requestStatus)
+            switch (apiResponse.Code)
             {
                 case 200:
                     yield return null;
-                    var scoreUpdated = APIResponse<LeaderboardScoreUpdateResponse, string>.CreateSuccess(apiResponse.Code, new LeaderboardScoreUpdateResponse().FromJson(apiResponse.Data));
-                    callback(scoreUpdated);
+                    callback(APIResponse<LeaderboardScoreUpdateResponse, string>.CreateSuccess(apiResponse.Code, new LeaderboardScoreUpdateResponse().FromJson(apiResponse.Data)));
                     break;
                 // A 500 is retried later from the queue. This branch runs only when apiResponse is
                 // not an error, which an HTTP 500 normally is.
@@ -172,13 +164,11 @@ namespace DRAVETIA.Leaderboard
                     queueScore.Enqueue(scoreSubmited);
                     queueScore.Save();
                     yield return null;
-                    var error = APIResponse<LeaderboardScoreUpdateResponse, string>.CreateError(apiResponse.Code, $"Request completed with error {apiResponse.Code}");
-                    callback(error);
+                    callback(APIResponse<LeaderboardScoreUpdateResponse, string>.CreateError(apiResponse.Code, $"Request completed with error {apiResponse.Code}"));
                     break;
                 default:
                     yield return null;
-                    var err = APIResponse<LeaderboardScoreUpdateResponse, string>.CreateError(apiResponse.Code, $"Request completed with error {apiResponse.Error}");
-                    callback(err);
+                    callback(APIResponse<LeaderboardScoreUpdateResponse, string>.CreateError(apiResponse.Code, $"Request completed with error {apiResponse.Error}"));
                     break;
             }
         }
@@ -229,14 +219,12 @@ namespace DRAVETIA.Leaderboard
                     yield break;
                 }
 
-                var requestStatus = apiResponse.Code;
-
-                if (requestStatus == 200)
+                if (apiResponse.Code == 200)
                 {
                     queueScore.Dequeue();
                     yield return null;
                 }
-                else if (requestStatus == 500)
+                else if (apiResponse.Code == 500)
                 {
                     SendingScores = false;
                     queueScore.Save();

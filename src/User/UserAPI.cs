@@ -49,14 +49,12 @@ namespace DRAVETIA.User
                 default:
                     // Waits one frame before invoking the callback.
                     yield return null;
-                    var callbackResponse = APIResponse<string, string>.CreateError(apiResponse.Code, apiResponse.Error);
-                    callback(callbackResponse);
+                    callback(APIResponse<string, string>.CreateError(apiResponse.Code, apiResponse.Error));
                     break;
 
                 case 200:
                     yield return null;
-                    callbackResponse = APIResponse<string, string>.CreateSuccess(apiResponse.Code, apiResponse.Data);
-                    callback(callbackResponse);
+                    callback(APIResponse<string, string>.CreateSuccess(apiResponse.Code, apiResponse.Data));
                     break;
             }
         }
