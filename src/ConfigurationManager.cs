@@ -86,7 +86,7 @@ namespace DRAVETIA {
 			if(!this.IsDowloading) {
 				this.IsDowloading = true;
 				string connectionString = Utils.FormatURI (
-					"{host}/config", this.settings.SettingsServerURL) +
+					Settings.SETTING_URI_PATTERN, this.settings.SettingsServerURL) +
 					"/" +
 					CytaTo.Instance.GameKey +
 					"?ts=" +
@@ -112,7 +112,7 @@ namespace DRAVETIA {
 							}
 						} else {
 							switch (statusCode) {
-							case 1001:
+							case Network.INVALID_URL_CODE:
 								Logger.LogError ("Server Error Code: 1001. Invalid URL.");
 								break;
 							case 404:

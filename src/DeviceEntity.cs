@@ -71,7 +71,7 @@ namespace DRAVETIA {
 			// fails.
 			AddDeviceDetails (REPR_DEVICE_DETAILS_DEVICE, UnityEngine.SystemInfo.deviceModel);
 			AddDeviceDetails (REPR_DEVICE_DETAILS_OS, UnityEngine.SystemInfo.operatingSystem);
-			AddDeviceDetails (REPR_DEVICE_DETAILS_SDK_VERSION, "1.6");
+			AddDeviceDetails (REPR_DEVICE_DETAILS_SDK_VERSION, Settings.SDK_VERSION);
 			AddDeviceDetails (REPR_DEVICE_DETAILS_GAME_VERSION, UnityEngine.Application.version);
 			AddDeviceDetails (REPR_DEVICE_DETAILS_UNITY_VERSION, UnityEngine.Application.unityVersion);
 			AddDeviceDetails (REPR_DEVICE_DETAILS_LANGUAGE, UnityEngine.Application.systemLanguage.ToString());
