@@ -249,8 +249,8 @@ namespace DRAVETIA
         {
             // Walks a copy of the current key names, so only keys that already exist are
             // considered and unknown incoming keys are ignored.
-            List<String> props = new List<String>(this.props.AsDictionary().Keys);
-            foreach (string setting in props)
+            List<String> names = new List<String>(this.props.AsDictionary().Keys);
+            foreach (string setting in names)
             {
                 // A missing key keeps its value silently. A key present but null keeps its value
                 // and logs an error.

@@ -89,16 +89,16 @@ namespace DRAVETIA.Event
                     SwapStreams(ref _infs, ref _outfs);
                     // Keys are read crosswise: the old in name becomes the out name and vice
                     // versa, mirroring the stream swap.
-                    string forSwap = PlayerData.GetString(PF_IN_FILE, "");
+                    string outFile = PlayerData.GetString(PF_IN_FILE, "");
                     string inFile = PlayerData.GetString(PF_OUT_FILE, "");
-                    if (string.IsNullOrEmpty(forSwap) || string.IsNullOrEmpty(inFile))
+                    if (string.IsNullOrEmpty(outFile) || string.IsNullOrEmpty(inFile))
                     {
                         Logger.LogWarning("File path from PlayerPrefs is missing, did you DeleteAll?");
                     }
                     else
                     {
                         PlayerData.SetString(PF_IN_FILE, inFile);
-                        PlayerData.SetString(PF_OUT_FILE, forSwap);
+                        PlayerData.SetString(PF_OUT_FILE, outFile);
                     }
                     ClearOffset();
                     PlayerData.Save();
@@ -145,17 +145,17 @@ namespace DRAVETIA.Event
                             Logger.LogInfo("Restoring readOffset to last RecoverOffset");
                         }
 
-                        var tmp = ReadEvents(_outfs, events, offset: readOffset);
+                        var nextOffset = ReadEvents(_outfs, events, offset: readOffset);
                         // Zero means nothing was taken, so the next call starts again from the
                         // beginning.
-                        if (tmp == 0)
+                        if (nextOffset == 0)
                         {
                             // Reached EOF, restart
                             ClearOffset();
                         }
                         else
                         {
-                            readOffset = tmp;
+                            readOffset = nextOffset;
                         }
                     }
                 }
@@ -186,16 +186,16 @@ namespace DRAVETIA.Event
         #region Private
         static bool PushEvent(string obj, Stream stream)
         {
-            byte[] m = Encoding.UTF8.GetBytes(obj);
-            byte[] i = BitConverter.GetBytes(m.Length);
+            byte[] eventBytes = Encoding.UTF8.GetBytes(obj);
+            byte[] lengthBytes = BitConverter.GetBytes(eventBytes.Length);
 
             // Check we have enough capacity to push this event, and that it is no longer than
             // ExtractEventFromStream accepts, which would otherwise clear the file.
-            if (m.Length <= MAX_EVENT_SIZE_BYTES - EVENT_BLOCK_SIZE_LENGTH && stream.Length + m.Length < CytaTo.Instance.Settings.EventBufferMaxFileSizeBytes)
+            if (eventBytes.Length <= MAX_EVENT_SIZE_BYTES - EVENT_BLOCK_SIZE_LENGTH && stream.Length + eventBytes.Length < CytaTo.Instance.Settings.EventBufferMaxFileSizeBytes)
             {
                 List<byte> list = new List<byte>();
-                list.AddRange(i);
-                list.AddRange(m);
+                list.AddRange(lengthBytes);
+                list.AddRange(eventBytes);
 
                 byte[] data = list.ToArray();
 
