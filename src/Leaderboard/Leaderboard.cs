@@ -56,7 +56,7 @@ namespace DRAVETIA.Leaderboard
         /// Fills the inherited configuration fields first, then the two countdowns. A null
         /// dictionary leaves every field unchanged and still returns this.
         /// </summary>
-        public Leaderboard FromDictionary(IDictionary<string, object> dictionary)
+        public new Leaderboard FromDictionary(IDictionary<string, object> dictionary)
         {
             if (dictionary != null)
             {
