@@ -155,8 +155,7 @@ namespace DRAVETIA {
 		/// PlayerData.
 		/// </summary>
 		private void SaveUserSettings() {
-			var dictionary = this.settings.AsDictionary ();
-			string settingsToSave = Json.Serialize (dictionary);
+			string settingsToSave = Json.Serialize (this.settings.AsDictionary ());
 
 			PlayerData.SetString (PF_SETTINGS_FILE_KEY, settingsToSave);
 			PlayerData.Save ();

@@ -320,8 +320,8 @@ namespace DRAVETIA.Event
         {
             try
             {
-                string path1 = null;
-                string path2 = null;
+                string inPath = null;
+                string outPath = null;
 
                 // On first run EventsA is the in file and EventsB the out file. Later runs reuse
                 // the stored roles.
@@ -335,15 +335,15 @@ namespace DRAVETIA.Event
                         Logger.LogDebug("Directory not found, creating " + dir);
                         Utils.CreateDirectory(dir);
                     }
-                    path1 = Path.Combine(dir, inFile);
-                    path2 = Path.Combine(dir, outFile);
+                    inPath = Path.Combine(dir, inFile);
+                    outPath = Path.Combine(dir, outFile);
                 }
 
-                _infs = Utils.CreateStream(path1);
+                _infs = Utils.CreateStream(inPath);
                 // Pushes append after events kept from a previous run, and reads start at the
                 // beginning.
                 _infs.Seek(0, SeekOrigin.End);
-                _outfs = Utils.CreateStream(path2);
+                _outfs = Utils.CreateStream(outPath);
                 _outfs.Seek(0, SeekOrigin.Begin);
                 PlayerData.SetString(PF_IN_FILE, inFile);
                 PlayerData.SetString(PF_OUT_FILE, outFile);
