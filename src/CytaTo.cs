@@ -427,7 +427,7 @@ namespace DRAVETIA
             // Wait for User
             UserManager.OnCredentialsExtracted += (UserEntity userEntity) =>
             {
-                eventSessionStarted.AddUserCredentials(userEntity.GetParam("user_credentials"));
+                eventSessionStarted.AddUserCredentials(userEntity.GetParam(UserEntity.REPR_USER_CREDENTIALS));
                 userLoaded = true;
             };
             UserManager.LoadUserCredentials();
@@ -435,8 +435,8 @@ namespace DRAVETIA
             // Wait for Device
             DeviceManager.OnDeviceIdentifiersExtracted += (DeviceEntity deviceEntity) =>
             {
-                eventSessionStarted.AddDeviceDetails(deviceEntity.GetParam("device_details"));
-                eventSessionStarted.AddDeviceIdentifiers(deviceEntity.GetParam("device_identifiers"));
+                eventSessionStarted.AddDeviceDetails(deviceEntity.GetParam(DeviceEntity.REPR_DEVICE_DETAILS));
+                eventSessionStarted.AddDeviceIdentifiers(deviceEntity.GetParam(DeviceEntity.REPR_DEVICE_IDENTIFIERS));
                 deviceLoaded = true;
             };
             DeviceManager.LoadDeviceIdentifiers();

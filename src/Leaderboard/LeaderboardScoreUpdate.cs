@@ -29,7 +29,7 @@ namespace DRAVETIA.Leaderboard
                 Score = DictionaryExtensions.GetValueOrDefault<long>(dictionary, "score");
                 // "ts" is required and must match exactly, for example "2020-09-01T12:00:00Z". The
                 // T and Z are matched as literal characters.
-                TimeStamp = DateTime.ParseExact(DictionaryExtensions.GetValueOrDefault<string>(dictionary, "ts"), "yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
+                TimeStamp = DateTime.ParseExact(DictionaryExtensions.GetValueOrDefault<string>(dictionary, "ts"), Settings.TIMESTAMP_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
                 CurrentUser = new LeaderboardUser().FromDictionary(DictionaryExtensions.GetValueOrDefault<Dictionary<string, object>>(dictionary, "user"));
             }
 
@@ -46,7 +46,7 @@ namespace DRAVETIA.Leaderboard
             data.Add("user", CurrentUser.ToDictionary());
             // The value is formatted as it is, without conversion, so a local time gets a trailing
             // Z without any shift.
-            data.Add("ts", TimeStamp.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture));
+            data.Add("ts", TimeStamp.ToString(Settings.TIMESTAMP_FORMAT, System.Globalization.CultureInfo.InvariantCulture));
             return data;
         }
     }
