@@ -1,4 +1,4 @@
-// The SDK's start: this program does the host's part that the engine does for a game, and no more.
+// Example: this program does the host's part that the engine does for a game, and no more.
 // Usage: dotnet run --project example -- [server URL]   (default http://127.0.0.1:5080)
 using System;
 using System.Collections.Generic;

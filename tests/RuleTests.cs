@@ -21,7 +21,7 @@ using static Dravetia.Tests.TestSdk;
 
 namespace Dravetia.Tests
 {
-    /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
+    /// <summary>The rules, branches and error paths that the features rest on.</summary>
     public class RuleTests
     {
         private static string EventsDir()

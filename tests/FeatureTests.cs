@@ -22,8 +22,8 @@ using static Dravetia.Tests.TestSdk;
 
 namespace Dravetia.Tests
 {
-    /// <summary>One short test a job, through the SDK as a game calls it.</summary>
-    public class JobTests
+    /// <summary>A test for each feature, through the SDK as a game calls it.</summary>
+    public class FeatureTests
     {
         private sealed class LevelUp : EventEntity<LevelUp>
         {
