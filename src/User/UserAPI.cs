@@ -20,7 +20,7 @@ namespace DRAVETIA.User
             // request that never completes ends up reported as an error.
             var apiResponse = defaultErrorResponse;
             var task = APIManager.Post(
-                "wallet/sync",
+                UserManager.WALLET_SYNC_URI_PATH,
                 profile.ToJson(),
                 (APIResponse<string, string> response) =>
                 {

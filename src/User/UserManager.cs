@@ -13,7 +13,7 @@ namespace DRAVETIA.User {
 	/// server returns.
 	/// </summary>
 	internal sealed class UserManager {
-		private const string WALLET_SYNC_URI_PATH = "/wallet/sync";
+		internal const string WALLET_SYNC_URI_PATH = "/wallet/sync";
 
 		internal Action<UserEntity> OnCredentialsExtracted = delegate { };
 
