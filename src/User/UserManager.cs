@@ -105,7 +105,7 @@ namespace DRAVETIA.User {
 		private bool TryParseUserId (string s) {
 			try {
 				if (!string.IsNullOrEmpty (s)) {
-					Guid guid = new Guid (s);
+					new Guid (s);
 					return true;
 				}
 			} catch {				
