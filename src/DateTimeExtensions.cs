@@ -12,7 +12,7 @@ namespace DRAVETIA
         internal static int ToUnixFormatInt32(this DateTime dt)
         {
             // Kind is ignored and fractions are cut. Example: 1970-01-02 00:00:30 gives 86430.
-            return (int) (dt - new System.DateTime(1970, 1, 1)).TotalSeconds;
+            return (int) (dt - DateTime.UnixEpoch).TotalSeconds;
         }
     }
 }
