@@ -14,7 +14,7 @@ namespace DRAVETIA {
 
 		private Settings settings;
 
-		internal bool IsDowloading {
+		internal bool IsDownloading {
 			get;
 			private set;
 		} = false;
@@ -57,7 +57,7 @@ namespace DRAVETIA {
 					() => CytaTo.Instance.Settings.SettingsServerIntervalPullSeconds, 
 					null 
 				);
-			CytaTo.Instance.Scheduler.SuscribeMethodToScheduler (schSettings);
+			CytaTo.Instance.Scheduler.SubscribeMethodToScheduler (schSettings);
 		}
 
 		/// <summary>
@@ -67,7 +67,7 @@ namespace DRAVETIA {
 		internal void RequestSettingsFromServer() {
 			if (CytaTo.Instance.SdkStarted) {
 				if (UnityEngine.Application.internetReachability != UnityEngine.NetworkReachability.NotReachable) {
-					if (!this.IsDowloading) {
+					if (!this.IsDownloading) {
 						CytaTo.Instance.StartCoroutine (this.GetSettingsFromServer());
 					} else {
 						Logger.LogDebug ("ConfigurationManager.RequestSettingsFromServer: Configuration Manager is already downloading settings");
@@ -83,8 +83,8 @@ namespace DRAVETIA {
 		internal IEnumerator GetSettingsFromServer() {
 			// The flag is set before the request starts, so a second coroutine started in the
 			// meantime only logs.
-			if(!this.IsDowloading) {
-				this.IsDowloading = true;
+			if(!this.IsDownloading) {
+				this.IsDownloading = true;
 				string connectionString = Utils.FormatURI (
 					Settings.SETTING_URI_PATTERN, this.settings.SettingsServerURL) +
 					"/" +
@@ -123,12 +123,12 @@ namespace DRAVETIA {
 								break;
 							}
 						}
-						this.IsDowloading = false;
+						this.IsDownloading = false;
 					};
 
 					yield return CytaTo.Instance.StartCoroutine( DRAVETIA.Network.SendRequest (request, serverCallback));
 				} finally {
-					this.IsDowloading = false;
+					this.IsDownloading = false;
 				}
 			} else {
 				Logger.LogDebug ("ConfigurationManager.UpdateUserSettings: " +

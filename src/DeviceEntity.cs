@@ -25,7 +25,7 @@ namespace DRAVETIA {
 		internal const string REPR_DEVICE_DETAILS_LANGUAGE 		= "language";
 
 		internal const int TIMEOUT_EXTRACT_SECONDS 					= 5;
-		internal const string DEFAULT_DEVICE_DETAILS_INSTALER 		= "unknown";
+		internal const string DEFAULT_DEVICE_DETAILS_INSTALLER 		= "unknown";
 
 		internal DeviceEntity () {
 			this.ExtractDeviceDetails ();

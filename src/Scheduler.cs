@@ -14,7 +14,7 @@ namespace DRAVETIA
     {
         private readonly List<ScheduleMethod> schedules = new List<ScheduleMethod>();
 
-        internal void SuscribeMethodToScheduler(ScheduleMethod schedule)
+        internal void SubscribeMethodToScheduler(ScheduleMethod schedule)
         {
             schedules.Add(schedule);
             CytaTo.Instance.StartCoroutine(Run(schedule));

@@ -94,7 +94,7 @@ namespace DRAVETIA.Event
             schedule.method = method;
             schedule.refToSchedulesSeconds = new Ref<int>(seconds, null);
             schedules.Add(schedule);
-            CytaTo.Instance.Scheduler.SuscribeMethodToScheduler(schedule);
+            CytaTo.Instance.Scheduler.SubscribeMethodToScheduler(schedule);
         }
 
         private void Upload()

@@ -115,7 +115,7 @@ namespace DRAVETIA.Leaderboard
         {
             yield return SendScoresBatch();
 
-            var scoreSubmited = new LeaderboardScoreUpdate
+            var scoreSubmitted = new LeaderboardScoreUpdate
             {
                 LeaderboardId = leaderboardId,
                 CurrentUser = user,
@@ -125,8 +125,8 @@ namespace DRAVETIA.Leaderboard
             // Send request and wait for response or timeout.
             APIResponse<string, string> apiResponse = defaultErrorResponse;
             APITask task = APIManager.Put(
-                $"leaderboard/score/{scoreSubmited.LeaderboardId}",
-                scoreSubmited.ToJson(),
+                $"leaderboard/score/{scoreSubmitted.LeaderboardId}",
+                scoreSubmitted.ToJson(),
                 new System.Collections.Generic.Dictionary<string, string> { { "fr_user_id", user.CytaToUserId }, { "game_key", GameKey } },
                 response =>
                 {
@@ -143,7 +143,7 @@ namespace DRAVETIA.Leaderboard
             // before later calls.
             if (apiResponse.IsError)
             {
-                queueScore.Enqueue(scoreSubmited);
+                queueScore.Enqueue(scoreSubmitted);
                 queueScore.Save();
                 yield return null;
                 callback(APIResponse<LeaderboardScoreUpdateResponse, string>.CreateError(apiResponse.Code, apiResponse.Error));
@@ -161,7 +161,7 @@ namespace DRAVETIA.Leaderboard
                 case 500:
                     yield return null;
                     // Enqueue the failed score update.
-                    queueScore.Enqueue(scoreSubmited);
+                    queueScore.Enqueue(scoreSubmitted);
                     queueScore.Save();
                     yield return null;
                     callback(APIResponse<LeaderboardScoreUpdateResponse, string>.CreateError(apiResponse.Code, $"Request completed with error {apiResponse.Code}"));
@@ -194,11 +194,11 @@ namespace DRAVETIA.Leaderboard
                 APIResponse<string, string> apiResponse = defaultErrorResponse;
                 // Peek rather than Dequeue keeps the item queued if the send fails, preserving
                 // order for the next attempt.
-                var scoreSubmited = queueScore.Peek();
+                var scoreSubmitted = queueScore.Peek();
                 APITask task = APIManager.Put(
-                    $"leaderboard/score/{scoreSubmited.LeaderboardId}",
-                    scoreSubmited.ToJson(),
-                    new System.Collections.Generic.Dictionary<string, string> { { "fr_user_id", scoreSubmited.CurrentUser.CytaToUserId }, { "game_key", GameKey } },
+                    $"leaderboard/score/{scoreSubmitted.LeaderboardId}",
+                    scoreSubmitted.ToJson(),
+                    new System.Collections.Generic.Dictionary<string, string> { { "fr_user_id", scoreSubmitted.CurrentUser.CytaToUserId }, { "game_key", GameKey } },
                     response =>
                     {
                         if (response.IsDone)

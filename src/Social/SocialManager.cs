@@ -9,7 +9,7 @@ namespace DRAVETIA.Social {
 	internal class SocialManager {
 		public SocialManager() { }
 
-		internal bool IsLogued {
+		internal bool IsLoggedIn {
 			get {
 				return UnityEngine.Social.localUser.authenticated;
 			}
@@ -22,7 +22,7 @@ namespace DRAVETIA.Social {
 		internal IEnumerator SocialLogin(Action<ILocalUser> completeCallback) {
 			bool loginCompleted = false;
 			ILocalUser loggedUser = null;
-			if (!this.IsLogued) {			
+			if (!this.IsLoggedIn) {			
 				UnityEngine.Social.localUser.Authenticate((bool success, string error) => {				
 					if (!success) {
 						Logger.LogError ("SocialLogin failed with: " + error);
