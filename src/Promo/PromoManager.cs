@@ -22,7 +22,7 @@ namespace DRAVETIA.Promo
 
         PromoCollection _promoCollection;
 
-        private string STORAGE_FILE_PATH
+        private string StorageFolderPath
         {
             get
             {
@@ -37,9 +37,9 @@ namespace DRAVETIA.Promo
         {
             // The folder must exist before any image write, so it is created ahead of the first
             // download.
-            if (Directory.Exists(STORAGE_FILE_PATH) == false)
+            if (Directory.Exists(StorageFolderPath) == false)
             {
-                Directory.CreateDirectory(STORAGE_FILE_PATH);
+                Directory.CreateDirectory(StorageFolderPath);
             }
 
             LoadPromos();
@@ -234,8 +234,8 @@ namespace DRAVETIA.Promo
                         sb.Append(hashBytes[i].ToString("x2"));
                     }
 
-                    string filename = string.Format(STORAGE_FORMAT_FILENAME, STORAGE_FILE_PATH, promo.PromoId, sb.ToString());
-                    string folder = Path.GetFullPath(STORAGE_FILE_PATH);
+                    string filename = string.Format(STORAGE_FORMAT_FILENAME, StorageFolderPath, promo.PromoId, sb.ToString());
+                    string folder = Path.GetFullPath(StorageFolderPath);
                     // Rejects names whose promo id would place the file outside the promos folder,
                     // such as one containing "/" or "..".
                     if (string.Equals(Path.GetDirectoryName(Path.GetFullPath(filename)), folder, StringComparison.Ordinal))
