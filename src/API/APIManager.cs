@@ -28,7 +28,7 @@ namespace DRAVETIA.API
             return Builder(APIMethod.PUT, path, handler, authorizer).SetBody(body).SetParameters(parameters).Build().Send();
         }
 
-        private static APIRequest.APIRequesBuilder Builder(APIMethod method, string path, APIRequest.StateChangeHandle handler, IAuthorizer authorizer)
+        private static APIRequest.APIRequestBuilder Builder(APIMethod method, string path, APIRequest.StateChangeHandle handler, IAuthorizer authorizer)
         {
             Settings settings = CytaTo.Instance.Settings;
             return APIRequest.Builder()

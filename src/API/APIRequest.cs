@@ -39,7 +39,7 @@ namespace DRAVETIA.API
         /// Parameters stays null when the builder never set it; Headers then starts empty, so
         /// AuthorizeRequest can add its header.
         /// </summary>
-        private APIRequest(APIRequesBuilder builder)
+        private APIRequest(APIRequestBuilder builder)
         {
             Host = builder.Host;
             Method = builder.Method.Value;
@@ -181,14 +181,14 @@ namespace DRAVETIA.API
             return requestURL;
         }
 
-        public static APIRequesBuilder Builder()
+        public static APIRequestBuilder Builder()
         {
-            return new APIRequesBuilder();
+            return new APIRequestBuilder();
         }
 
-        public sealed class APIRequesBuilder
+        public sealed class APIRequestBuilder
         {
-            internal APIRequesBuilder()
+            internal APIRequestBuilder()
             {
 
             }
@@ -211,7 +211,7 @@ namespace DRAVETIA.API
 
             internal StateChangeHandle StateChangeHandler { get; private set; }
 
-            public APIRequesBuilder AddHeader(string headerKey, string headerValue)
+            public APIRequestBuilder AddHeader(string headerKey, string headerValue)
             {
 
                 if (string.IsNullOrEmpty(headerKey))
@@ -255,19 +255,19 @@ namespace DRAVETIA.API
                 return new APIRequest(this);
             }
 
-            public APIRequesBuilder SetAuthorizer(IAuthorizer authorizer)
+            public APIRequestBuilder SetAuthorizer(IAuthorizer authorizer)
             {
                 this.Authorizer = authorizer;
                 return this;
             }
 
-            public APIRequesBuilder SetBody(string body)
+            public APIRequestBuilder SetBody(string body)
             {
                 Body = body;
                 return this;
             }
 
-            public APIRequesBuilder SetHost(string host)
+            public APIRequestBuilder SetHost(string host)
             {
                 if (string.IsNullOrEmpty(host))
                 {
@@ -279,19 +279,19 @@ namespace DRAVETIA.API
                 return this;
             }
 
-            public APIRequesBuilder SetMethod(APIMethod method)
+            public APIRequestBuilder SetMethod(APIMethod method)
             {
                 Method = method;
                 return this;
             }
 
-            public APIRequesBuilder SetStateChangeHandler(StateChangeHandle stateChangeHandler)
+            public APIRequestBuilder SetStateChangeHandler(StateChangeHandle stateChangeHandler)
             {
                 StateChangeHandler = stateChangeHandler;
                 return this;
             }
 
-            public APIRequesBuilder SetPath(string path)
+            public APIRequestBuilder SetPath(string path)
             {
                 if (string.IsNullOrEmpty(path))
                 {
@@ -309,14 +309,14 @@ namespace DRAVETIA.API
                 return this;
             }
 
-            public APIRequesBuilder SetParameters(Dictionary<string, string> parameters)
+            public APIRequestBuilder SetParameters(Dictionary<string, string> parameters)
             {
                 // Copies the dictionary; a null argument throws here.
                 Parameters = new Dictionary<string, string>(parameters);
                 return this;
             }
 
-            public APIRequesBuilder SetTimeout(int timeout)
+            public APIRequestBuilder SetTimeout(int timeout)
             {
                 Timeout = timeout;
                 return this;
