@@ -213,15 +213,15 @@ namespace DRAVETIA.Event
         {
             byte[] bytes = new byte[EVENT_BLOCK_SIZE_LENGTH];
 
-            int previousEventSize = 0;
+            int batchSize = 0;
             stream.Seek(offset, SeekOrigin.Begin);
             while (stream.Read(bytes, 0, bytes.Length) > 0)
             {
                 int eventLength = BitConverter.ToInt32(bytes, 0);
-                // previousEventSize already includes each earlier prefix. Example with a 1048576
+                // batchSize already includes each earlier prefix. Example with a 1048576
                 // limit: after 1048000 bytes, a 600-byte event makes 1048600 > 1048572, so it is
                 // left for the next batch.
-                if (previousEventSize + eventLength > (CytaTo.Instance.Settings.EventBufferMaxBatchSizeBytes - EVENT_BLOCK_SIZE_LENGTH))
+                if (batchSize + eventLength > (CytaTo.Instance.Settings.EventBufferMaxBatchSizeBytes - EVENT_BLOCK_SIZE_LENGTH))
                 {
                     // We are going to increment batch size with this event, so lets make sure it is still within 
                     // our given limit. If not, stop here.
@@ -233,7 +233,7 @@ namespace DRAVETIA.Event
                     return 0;
                 }
                 events.Add(evt);
-                previousEventSize = previousEventSize + eventLength + EVENT_BLOCK_SIZE_LENGTH;
+                batchSize = batchSize + eventLength + EVENT_BLOCK_SIZE_LENGTH;
                 offset = offset + eventLength + EVENT_BLOCK_SIZE_LENGTH;
             }
             // re wind strema to start
