@@ -119,12 +119,12 @@ namespace DRAVETIA.API
                     $"{www.method} {www.url}" +
                     $"\n\n{Body}\n"
                 );
-                var sender = www.SendWebRequest();
+                var operation = www.SendWebRequest();
                 while (!www.isDone)
                 {
                     // The same status instance is updated and reported on each frame until the
                     // transfer completes.
-                    StateChangeHandler(status.SetProgress(sender.progress));
+                    StateChangeHandler(status.SetProgress(operation.progress));
                     yield return status;
                 }
 
