@@ -227,15 +227,15 @@ namespace DRAVETIA
         public VersionStatus CheckVersion()
         {
             // Both comparisons are made against UnityEngine.Application.version.
-            int mustMinVersionSatis = VersionUtils.CompareVersion(VersionMustMin, UnityEngine.Application.version);
-            int shouldMinVersionSatis = VersionUtils.CompareVersion(VersionShouldMin, UnityEngine.Application.version);
+            int mustMinVersionComparison = VersionUtils.CompareVersion(VersionMustMin, UnityEngine.Application.version);
+            int shouldMinVersionComparison = VersionUtils.CompareVersion(VersionShouldMin, UnityEngine.Application.version);
 
             // It should be First to check the MUST because SHOULD and MUST would be version practically the same.
-            if (mustMinVersionSatis >= 0)
+            if (mustMinVersionComparison >= 0)
             {
                 return VersionStatus.MUST;
             }
-            else if (shouldMinVersionSatis >= 0)
+            else if (shouldMinVersionComparison >= 0)
             {
                 return VersionStatus.SHOULD;
             }
