@@ -130,8 +130,7 @@ namespace DRAVETIA.API
 
                 // Both transport failures and HTTP error codes become Error results carrying the
                 // response code; only other completions become Success.
-                var isError = www.isNetworkError || www.isHttpError;
-                if (isError)
+                if (www.isNetworkError || www.isHttpError)
                 {
                     status = APIResponse<string, string>.CreateError(www.responseCode, www.error);
                 }
@@ -340,8 +339,7 @@ namespace DRAVETIA.Core.Extensions
         /// </summary>
         public static T JsonDeserialize<T>(this string str)
         {
-            var objResult =  MiniJSON.Json.Deserialize(str);
-            if (objResult is T result)
+            if (MiniJSON.Json.Deserialize(str) is T result)
             {
                 return result;
             }
