@@ -65,7 +65,7 @@ namespace DRAVETIA.Event
             set { PlayerData.SetInt(PF_OUT_OFFSET, value); }
         }
 
-        internal bool Push(string obj)
+        internal bool Push(string evt)
         {
             lock (_lock)
             {
@@ -74,7 +74,7 @@ namespace DRAVETIA.Event
                     Logger.LogError("EventBuffer not initialised");
                     return false;
                 }
-                return PushEvent(obj, _infs);
+                return PushEvent(evt, _infs);
             }
         }
 
@@ -184,9 +184,9 @@ namespace DRAVETIA.Event
         }
 
         #region Private
-        static bool PushEvent(string obj, Stream stream)
+        static bool PushEvent(string evt, Stream stream)
         {
-            byte[] eventBytes = Encoding.UTF8.GetBytes(obj);
+            byte[] eventBytes = Encoding.UTF8.GetBytes(evt);
             byte[] lengthBytes = BitConverter.GetBytes(eventBytes.Length);
 
             // Check we have enough capacity to push this event, and that it is no longer than
