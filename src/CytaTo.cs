@@ -85,7 +85,7 @@ namespace DRAVETIA
                 if (platform == null)
                     return Platform.UNKNOWN;
                 else
-                    return (Platform)platform;
+                    return platform.Value;
             }
             set
             {

@@ -351,7 +351,7 @@ namespace DRAVETIA.Core.Extensions
         /// </summary>
         public static T GetEnumFromString<T>(this string str) where T : struct, Enum
         {
-            return str != null && Enum.IsDefined(typeof(T), str) ? (T)Enum.Parse(typeof(T), str) : default(T);
+            return str != null && Enum.IsDefined(typeof(T), str) ? Enum.Parse<T>(str) : default(T);
         }
     }
 }
