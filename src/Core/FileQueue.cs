@@ -36,13 +36,13 @@ namespace DRAVETIA.Core
 
             // Previously saved items are loaded in their original order; an empty store defaults
             // to "[]", giving an empty queue.
-            var objQueue = Extensions.StringExtensions.JsonDeserialize<List<object>>(Prefs.GetString("queue", "[]"));
-            if (objQueue.Count > 0)
+            var savedItems = Extensions.StringExtensions.JsonDeserialize<List<object>>(Prefs.GetString("queue", "[]"));
+            if (savedItems.Count > 0)
             {
                 // Each element must be a JSON object, otherwise the cast fails.
-                foreach (Dictionary<string, object> obj in objQueue)
+                foreach (Dictionary<string, object> item in savedItems)
                 {
-                    queue.Enqueue(new T().FromDictionary(obj));
+                    queue.Enqueue(new T().FromDictionary(item));
                 }
             }
         }
@@ -92,9 +92,9 @@ namespace DRAVETIA.Core
             var serialized = new StringBuilder("");
             lock (queueLock)
             {
-                foreach (T x in queue)
+                foreach (T item in queue)
                 {
-                    serialized.Append(x.ToJson() + ",");
+                    serialized.Append(item.ToJson() + ",");
                 }
             }
 
