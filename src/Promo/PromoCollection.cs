@@ -45,10 +45,10 @@ namespace DRAVETIA.Promo
                     // The list is replaced only when the key is present, so a response without
                     // "promos" keeps any earlier list.
                     PromoList = new List<PromoEntity>();
-                    foreach (object obj in promos)
+                    foreach (object promo in promos)
                     {
                         // Entries that are not string-keyed dictionaries arrive here as null.
-                        PromoList.Add(new PromoEntity().FromDictionary(obj as Dictionary<string, object>));
+                        PromoList.Add(new PromoEntity().FromDictionary(promo as Dictionary<string, object>));
                     }
                 }
             }
