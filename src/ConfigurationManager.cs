@@ -38,9 +38,7 @@ namespace DRAVETIA {
 		/// </summary>
 		internal void Init() {
 			if (PlayerData.HasKey(PF_SETTINGS_FILE_KEY)) {
-				string savedSettings = PlayerData.GetString (PF_SETTINGS_FILE_KEY);
-
-				UpdateUserSettings (savedSettings);
+				UpdateUserSettings (PlayerData.GetString (PF_SETTINGS_FILE_KEY));
 			} else {
 				Logger.LogInfo ("ConfigurationManager.Init: There's no saved settings.");
 			}
@@ -155,9 +153,7 @@ namespace DRAVETIA {
 		/// PlayerData.
 		/// </summary>
 		private void SaveUserSettings() {
-			string settingsToSave = Json.Serialize (this.settings.AsDictionary ());
-
-			PlayerData.SetString (PF_SETTINGS_FILE_KEY, settingsToSave);
+			PlayerData.SetString (PF_SETTINGS_FILE_KEY, Json.Serialize (this.settings.AsDictionary ()));
 			PlayerData.Save ();
 		}
 	}
