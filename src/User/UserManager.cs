@@ -64,8 +64,7 @@ namespace DRAVETIA.User {
 						// go to onError.
 						var apiResponseData = Json.Deserialize (apiResponse.Data) as Dictionary<string,object>;				
 						if (apiResponseData.ContainsKey("fr_user_id")) {
-							string userId = apiResponseData.GetValueOrDefault<string>("fr_user_id");
-							UpdateUserId (userId);
+							UpdateUserId (apiResponseData.GetValueOrDefault<string>("fr_user_id"));
 						} 
 																	
 						onSuccess(apiResponse.Data);
