@@ -223,8 +223,7 @@ namespace DRAVETIA.Promo
             {
                 using (MD5 md5 = MD5.Create())
                 {
-                    byte[] inputBytes = Encoding.UTF8.GetBytes(promo.AssetUrl);
-                    byte[] hashBytes = md5.ComputeHash(inputBytes);
+                    byte[] hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(promo.AssetUrl));
 
                     StringBuilder sb = new StringBuilder();
                     // Each byte becomes two lowercase hex digits, so 16 MD5 bytes give 32
