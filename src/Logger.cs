@@ -69,21 +69,21 @@ namespace DRAVETIA
 
             // DateTime is turned into text with its default ToString, so the format follows the
             // current culture.
-            string message = "[DRAVETIA][" + CytaTo.ClientTimestamp() + "] ";
+            string tag = "[DRAVETIA][" + CytaTo.ClientTimestamp() + "] ";
             switch (level)
             {
                 case Level.ERROR:
-                    logHandler.LogError(message, msg);
+                    logHandler.LogError(tag, msg);
                     break;
                 case Level.WARNING:
-                    logHandler.LogWarning(message, msg);
+                    logHandler.LogWarning(tag, msg);
                     break;
                 // Info and debug both go to handler.Log.
                 case Level.INFO:
-                    logHandler.Log(message, msg);
+                    logHandler.Log(tag, msg);
                     break;
                 default:
-                    logHandler.Log(message, msg);
+                    logHandler.Log(tag, msg);
                     break;
             }
         }
